@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using zalnotec.BLE;
 using Xamarin.Essentials;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 
 namespace EvveTra
 {

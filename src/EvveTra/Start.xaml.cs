@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using zalnotec.BLE;
 using Xamarin.Forms;
+using Device = Xamarin.Forms.Device;
 using Xamarin.Forms.Xaml;
 
 namespace EvveTra

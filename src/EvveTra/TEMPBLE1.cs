@@ -1,4 +1,3 @@
-using FlexCel.Report;
 using System;
 using System.Linq;
 using System.Text;
@@ -328,9 +327,9 @@ namespace EvveTra
             {
                 if (device != null)
                     await BLE.ble().DisconnectAsync(device);
-                // The stop status becomes STOPPED on success and ERROR on any failure or
+                // The stop status becomes STOPPED on success and FAILED on any failure or
                 // exception.
-                StartStatus = result ? START_STATUS.STOPPED : START_STATUS.ERROR;
+                StartStatus = result ? START_STATUS.STOPPED : START_STATUS.FAILED;
                 ConnectionStatus = originalConnectionStatus;
             }
             return result;
@@ -418,7 +417,7 @@ namespace EvveTra
                     await BLE.ble().DisconnectAsync(device);
                 }
                 Progress = 1M;
-                StartStatus = result ? START_STATUS.STARTED : START_STATUS.ERROR;
+                StartStatus = result ? START_STATUS.STARTED : START_STATUS.FAILED;
                 ConnectionStatus = originalConnectionStatus;
             }
 
