@@ -175,7 +175,7 @@ namespace EvveTra
                 {
                     currentCol = 1;
                     xls.SetCellValue(currentRow, currentCol++, "Datalogger calibration");
-                    double d = missionData[m].Calibrated.Year;
+                    DateTime d = missionData[m].Calibrated;
                     SetCellValue(xls, currentRow++, currentCol++, d, fDateTime, useTextFormat);
                 }
 
