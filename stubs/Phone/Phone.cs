@@ -109,7 +109,11 @@ namespace Phone
             }
         }
 
-        T Find<T>(string name) where T : Element => Visible(Top).OfType<T>().FirstOrDefault(e => Names(Top).TryGetValue(e, out string n) && n == name);
+        T Find<T>(string name) where T : Element
+        {
+            var names = Names(Top);
+            return Visible(Top).OfType<T>().FirstOrDefault(e => names.TryGetValue(e, out string n) && n == name);
+        }
 
         // The x:Name of each named element of the page.
         static Dictionary<Element, string> Names(Page page) => page.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
