@@ -189,9 +189,7 @@ namespace EvveTra.Tests
         {
             using (var session = new Session(start: false))
             {
-                var mission = new TEMPBLE1(TEMPBLE.READ.UNIT.CELSIUS, new zalnotec.BLE.Advertisement { deviceName = "TEMPBLE1-A", deviceAddress = "A", serviceData = new System.Collections.Generic.Dictionary<string, byte[]>() }, true);
-                mission.Recordings.Add(new DateTime(2026, 1, 1), new[] { new TEMPBLE.READ(TEMPBLE.READ.TYPE.TEMPERATURE, TEMPBLE.READ.UNIT.CELSIUS, "0.0", new DateTime(2026, 1, 1), 3.5) });
-                new SHARE().Email(new System.Collections.ObjectModel.ObservableCollection<TEMPBLE> { mission }, "qa@example.com");
+                new SHARE().Email(new System.Collections.ObjectModel.ObservableCollection<TEMPBLE> { ShareTests.Mission("TEMPBLE1-A", 3.5) }, "qa@example.com");
                 string line = session.Output.Split('\n').Single(l => l.StartsWith("EMAIL "));
                 Assert.StartsWith("EMAIL qa@example.com ", line);
                 string file = line.Substring("EMAIL qa@example.com ".Length).Trim();

@@ -21,7 +21,7 @@ namespace EvveTra.Tests
             protected override void Email(byte[] data, string to) => Data = data;
         }
 
-        static TEMPBLE Mission(string name, params double[] celsius)
+        internal static TEMPBLE Mission(string name, params double[] celsius)
         {
             var mission = new TEMPBLE1(TEMPBLE.READ.UNIT.CELSIUS, new Advertisement { deviceName = name, deviceAddress = name, serviceData = new Dictionary<string, byte[]>() }, true);
             mission.Calibrated = new DateTime(2025, 3, 1);
