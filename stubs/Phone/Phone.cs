@@ -86,7 +86,8 @@ namespace Phone
                 case "show":
                     return null;
                 case "tap":
-                    var button = Find<Button>(string.Join(" ", words.Skip(1))) ?? Visible(Top).OfType<Button>().FirstOrDefault(b => b.Text == string.Join(" ", words.Skip(1)));
+                    string target = string.Join(" ", words.Skip(1));
+                    var button = Find<Button>(target) ?? Visible(Top).OfType<Button>().FirstOrDefault(b => b.Text == target);
                     if (button == null) return "no button " + Argument(1);
                     if (!button.IsEnabled) return "button " + button.Text + " is disabled";
                     ((IButtonController)button).SendClicked();
