@@ -69,12 +69,14 @@ namespace EvveTra
                 }
                 // Started loggers are moved out of tempbles here, after the scan, because removing
                 // them inside the first loop would modify the collection being enumerated; the
-                // list then shows only loggers still pending or failed.
+                // list then shows only loggers still pending or failed, and the page stops
+                // listening to the ones moved out.
                 foreach (TEMPBLE tempble in startedTempbles)
                 {
                     if (tempbles.Contains(tempble))
                     {
                         tempbles.Remove(tempble);
+                        tempble.PropertyChanged -= D_PropertyChanged;
                     }
                 }
 
@@ -196,8 +198,10 @@ namespace EvveTra
         public static async Task<ObservableCollection<TEMPBLE>> Started(INavigation navigation, ObservableCollection<TEMPBLE> tempbles, uint rate)
         {
             var viewModel = new Starting(tempbles, rate);
+            // The source is made before the push, whose OnAppearing already starts the loggers.
+            var started = viewModel.GetStarted();
             await navigation.PushModalAsync(viewModel);
-            var result = await viewModel.GetStarted();
+            var result = await started;
             await navigation.PopModalAsync();
             return result;
         }
@@ -214,6 +218,9 @@ namespace EvveTra
                 slFailed.IsVisible = false;
                 lWarning.IsVisible = false;
                 lStarting.IsVisible = true;
+                // Update is held off while the statuses are reset, so that only the StartNext
+                // below starts a logger.
+                updating = true;
                 foreach (TEMPBLE tempble in tempbles)
                 {
                     if (tempble.StartStatus == TEMPBLE.START_STATUS.FAILED)
@@ -223,6 +230,7 @@ namespace EvveTra
                         tempble.StartStatus = TEMPBLE.START_STATUS.NONE;
                     }
                 }
+                updating = false;
                 StartNext();
             } finally
             {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
@@ -128,13 +129,18 @@ namespace EvveTra.Tests
             {
                 session.Run("tap Start");
                 session.Item("lvStart", "TEMPBLE1-Cellar");
+                session.Item("lvStart", "TEMPBLE2-Freezer");
+                session.Logger("TEMPBLE2-Freezer").Reach = "unreachable";
                 session.Run("tap bStart");
                 session.WaitFor("[bRetry Retry]");
                 Assert.DoesNotContain("[bContinue Skip]", session.Phone.Screen());
                 session.Logger("TEMPBLE1-Cellar").Reach = "paired";
-                session.Run("tap Retry");
+                session.Logger("TEMPBLE2-Freezer").Reach = "paired";
+                // The failed loggers start again one at a time.
+                Assert.Single(Regex.Matches(session.Run("tap Retry"), @"\| STARTING \|"));
                 session.WaitFor("[bARchive View data]");
                 Assert.Equal(900, session.Logger("TEMPBLE1-Cellar").Rate);
+                Assert.Equal(900, session.Logger("TEMPBLE2-Freezer").Rate);
                 Assert.Empty(session.Phone.Alerts);
             }
         }
