@@ -324,9 +324,9 @@ namespace EvveTra
 
         private byte[] Txt()
         {
-            // "hh" is the 12-hour clock with no AM/PM marker, so morning and evening times print
-            // the same in the text export.
-            string date_format = "dd/MM/yyyy hh:mm:ss";
+            // "HH" is the 24-hour clock, so morning and evening times print apart in the text
+            // export.
+            string date_format = "dd/MM/yyyy HH:mm:ss";
 
             var sb = new StringBuilder();
             foreach(TEMPBLE t in missionData)

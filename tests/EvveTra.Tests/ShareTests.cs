@@ -53,12 +53,12 @@ namespace EvveTra.Tests
                 Assert.Equal("Mission of datalogger:TEMPBLE1-A", lines[0]);
                 Assert.Contains("Min temperature:23.0?F", lines);
                 Assert.Contains("Max temperature:68.0?F", lines);
-                Assert.Contains("Started on:10/01/2026 08:00:00", lines);
-                Assert.Contains("Ended on:11/01/2026 09:05:00", lines);
+                Assert.Contains("Started on:10/01/2026 20:00:00", lines);
+                Assert.Contains("Ended on:11/01/2026 21:05:00", lines);
                 Assert.Contains("Run length (days hours:minutes):1 01:05", lines);
-                Assert.Contains("When (dd/MM/yyyy hh:mm:ss) \tTemperature (Fahrenheit)", lines);
-                Assert.Contains("10/01/2026 08:00:00\t50.0", lines);
-                Assert.Contains("11/01/2026 09:05:00\t68.0", lines);
+                Assert.Contains("When (dd/MM/yyyy HH:mm:ss) \tTemperature (Fahrenheit)", lines);
+                Assert.Contains("10/01/2026 20:00:00\t50.0", lines);
+                Assert.Contains("11/01/2026 21:05:00\t68.0", lines);
                 // A mission with no recordings has no summary.
                 string b = text.Substring(text.IndexOf("Mission of datalogger:TEMPBLE1-B"));
                 Assert.DoesNotContain("temperature:", b);
