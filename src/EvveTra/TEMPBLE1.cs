@@ -399,9 +399,8 @@ namespace EvveTra
                     return false;
 
                 Progress = 0.8M;
-                // Rate is kept in the caller's units here, while GetInfo stores the raw value read
-                // from the device.
-                Rate = rate;
+                // Rate is kept in the device's seconds, as written above and as GetInfo reads it.
+                Rate = rate * 60;
                 result = true;
             }
             catch (Exception ex)
