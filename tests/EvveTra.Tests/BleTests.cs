@@ -16,12 +16,13 @@ namespace EvveTra.Tests
             public readonly List<byte[]> Writes = new List<byte[]>();
             public readonly List<bool> Subscriptions = new List<bool>();
             public bool Answer = true;
+            public TaskCompletionSource<bool> Confirm;
 
             public override CharacteristicHandle GetCharacteristicHandle(Uuid serviceUUID, Uuid characteristicUUID) => new CharacteristicHandle(serviceUUID, characteristicUUID);
             public override DescriptorHandle GetDescriptorHandle(Uuid serviceUUID, Uuid characteristicUUID, Uuid descriptorUUID) => new DescriptorHandle(serviceUUID, characteristicUUID, descriptorUUID);
             public override Task<byte[]> ReadCharacteristic(CharacteristicHandle handle) => Task.FromResult<byte[]>(null);
             public override Task<bool> WriteCharacteristic(CharacteristicHandle handle, byte[] data) { Writes.Add(data); return Task.FromResult(true); }
-            public override Task<bool> SubscribeCharacteristic(CharacteristicHandle handle, bool subscribe, bool indicate) { Subscriptions.Add(subscribe); return Task.FromResult(Answer); }
+            public override Task<bool> SubscribeCharacteristic(CharacteristicHandle handle, bool subscribe, bool indicate) { Subscriptions.Add(subscribe); return Confirm?.Task ?? Task.FromResult(Answer); }
         }
 
         static CharacteristicHandle Handle(string characteristic) => new CharacteristicHandle(new Uuid("181a"), new Uuid(characteristic));
@@ -75,6 +76,20 @@ namespace EvveTra.Tests
         }
 
         [Fact]
+        public void HandlersThatSubscribeBeforeTheDeviceConfirmsJoinOneGroup()
+        {
+            var device = new TestDevice { Confirm = new TaskCompletionSource<bool>() };
+            int calls = 0;
+            Task<bool> first = device.SubscribeCharacteristic(Handle("fff7"), false, (d, c, v, w) => calls++);
+            Task<bool> second = device.SubscribeCharacteristic(Handle("fff7"), false, (d, c, v, w) => calls++);
+            device.Confirm.SetResult(true);
+            Assert.True(first.Result);
+            Assert.True(second.Result);
+            device.NotifyCharacteristic(Handle("fff7"), new byte[] { 1 }, DateTime.Now);
+            Assert.Equal(2, calls);
+        }
+
+        [Fact]
         public void AFailedSubscriptionLeavesNoGroupBehind()
         {
             var device = new TestDevice { Answer = false };
@@ -96,7 +111,8 @@ namespace EvveTra.Tests
             device.WriteCharacteristicDateTime2A2B(Handle("2a2b"), new DateTime(2024, 3, 10, 14, 7, 9, 500)).Wait();
             Assert.Equal(new byte[] { 0x2C, 0x01 }, device.Writes[0]);
             Assert.Equal(new byte[] { 0xE8, 0x07, 3, 5, 14, 7, 9 }, device.Writes[1]);
-            Assert.Equal(new byte[] { 0xE8, 0x07, 3, 10, 14, 7, 9, 128, 0, 1 }, device.Writes[2]);
+            // 2024-03-10 is a Sunday, weekday 7.
+            Assert.Equal(new byte[] { 0xE8, 0x07, 3, 10, 14, 7, 9, 128, 7, 1 }, device.Writes[2]);
             var sb = new StringBuilder();
             device.dumpByteArray(sb, new byte[] { 10, 255 });
             Assert.Equal(" 0a ff", sb.ToString());

@@ -32,7 +32,7 @@ namespace zalnotec.BLE
 
             public void Handle(Device device, CharacteristicHandle characteristic, byte[] value, DateTime when)
             {
-                if (notificationHandler != null) notificationHandler(device, characteristic, value, when);
+                notificationHandler?.Invoke(device, characteristic, value, when);
             }
 
             public void Add(NotificationHandler handler)
@@ -75,8 +75,10 @@ namespace zalnotec.BLE
         public void NotifyCharacteristic(CharacteristicHandle handle, byte[] data, DateTime when)
         {
             NotificationHandlerGroup nhg = null;
-            // Notifications for characteristics with no registered group are dropped.
-            if (NotificationHandlerAll.TryGetValue(handle.UniqueId(), out nhg))
+            // Notifications for characteristics with no registered group are dropped. The handlers
+            // run outside the lock.
+            lock (NotificationHandlerAll) NotificationHandlerAll.TryGetValue(handle.UniqueId(), out nhg);
+            if (nhg != null)
             {
                 nhg.Handle(this, handle, data, when);
             }
@@ -89,6 +91,7 @@ namespace zalnotec.BLE
         public Task<bool> SubscribeCharacteristic(CharacteristicHandle handle, bool indicate, NotificationHandler handler)
         {
             NotificationHandlerGroup nhg = null;
+            lock (NotificationHandlerAll)
             if (NotificationHandlerAll.TryGetValue(handle.UniqueId(), out nhg))
             {
                 nhg.Add(handler);
@@ -101,11 +104,17 @@ namespace zalnotec.BLE
                 return (SubscribeCharacteristic(handle, true, indicate).ContinueWith((task) => {
                     if (task.Result)
                     {
-                        nhg = new NotificationHandlerGroup(handle.ToString());
-                        nhg.Add(handler);
-                        // Dictionary.Add throws if two first subscriptions for one characteristic
-                        // both finish, since both missed the lookup.
-                        NotificationHandlerAll.Add(handle.UniqueId(), nhg);
+                        // Two first subscriptions for one characteristic can both have missed the
+                        // lookup; the one that finishes second joins the group of the first.
+                        lock (NotificationHandlerAll)
+                        {
+                            if (!NotificationHandlerAll.TryGetValue(handle.UniqueId(), out nhg))
+                            {
+                                nhg = new NotificationHandlerGroup(handle.ToString());
+                                NotificationHandlerAll.Add(handle.UniqueId(), nhg);
+                            }
+                            nhg.Add(handler);
+                        }
                         return (true);
                     }
                     return (false);
@@ -116,6 +125,7 @@ namespace zalnotec.BLE
         public Task<bool> UnsubscribeCharacteristic(CharacteristicHandle handle, NotificationHandler handler)
         {
             NotificationHandlerGroup nhg = null;
+            lock (NotificationHandlerAll)
             if (NotificationHandlerAll.TryGetValue(handle.UniqueId(), out nhg))
             {
                 nhg.Remove(handler);
@@ -157,8 +167,8 @@ namespace zalnotec.BLE
             data[6] = (byte)datetime.Second;
             // Scales milliseconds to 256ths of a second, e.g. 500 ms gives 500*256/1000 = 128.
             data[7] = (byte)(datetime.Millisecond * 256 / 1000);
-            // DayOfWeek numbers Sunday as 0 and Saturday as 6.
-            data[8] = (byte)datetime.DayOfWeek;
+            // The weekday runs from 1 for Monday to 7 for Sunday, which DayOfWeek numbers 0.
+            data[8] = (byte)(datetime.DayOfWeek == DayOfWeek.Sunday ? 7 : (int)datetime.DayOfWeek);
             data[9] = 1;
             return (WriteCharacteristic(handle, data));
         }
