@@ -105,12 +105,12 @@ namespace EvveTra
         {
             // The status is taken before the update so that BatteryStatus is raised only when the
             // band actually changes, for example from 85 (LOW) to 92 (FULL).
-            BATTERY_STATUS currangenumber = BatteryStatus;
+            BATTERY_STATUS previousStatus = BatteryStatus;
             // Nothing is raised when the value is unchanged, even if only the timestamp moved.
             if (battery.Update(when, value))
             {
                 OnPropertyChanged("Battery");
-                if (BatteryStatus != currangenumber)
+                if (BatteryStatus != previousStatus)
                     OnPropertyChanged("BatteryStatus");
             }
         }
@@ -234,14 +234,14 @@ namespace EvveTra
             {
                 // When both devices have a temperature, or neither does, the one with the stronger
                 // signal sorts later. A larger RSSI compares greater.
-                if ((Double.IsNaN(((TEMPBLE)obj).Temperature.Value.Value) && Double.IsNaN(((TEMPBLE)this).Temperature.Value.Value)) || (!Double.IsNaN(((TEMPBLE)obj).Temperature.Value.Value) && !Double.IsNaN(((TEMPBLE)this).Temperature.Value.Value)))
+                if ((Double.IsNaN(((TEMPBLE)obj).Temperature.Value.Value) && Double.IsNaN(this.Temperature.Value.Value)) || (!Double.IsNaN(((TEMPBLE)obj).Temperature.Value.Value) && !Double.IsNaN(this.Temperature.Value.Value)))
                 {
                     return this.rssi.CompareTo(((TEMPBLE)obj).rssi);
                 } else {
                     // In STARTED_FIRST mode a device with a temperature sorts before one without.
                     // In any other mode the order is reversed.
                     int selector = Helpers.Helpers.SortMode == Helpers.Helpers.SORT_MODE.STARTED_FIRST ? -1 : +1;
-                    if (!Double.IsNaN(((TEMPBLE)this).Temperature.Value.Value)) 
+                    if (!Double.IsNaN(this.Temperature.Value.Value)) 
                         return selector; // obj < this
                     return -selector; //this < obj
 
