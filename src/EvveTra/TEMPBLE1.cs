@@ -237,7 +237,7 @@ namespace EvveTra
                         // 3600 seconds at a rate of 60 gives 30 reads, and the fifteenth read
                         // reports 0.1 + 15 * 0.8 / 30 = 0.5. Nothing caps it, so if the device
                         // sends more reads than estimated the value can go past 0.9.
-                        double prog = 0.1 + (double)cnt * 0.8 / estimatedCnt;
+                        double prog = 0.1 + cnt * 0.8 / estimatedCnt;
                         cnt++;
                         if (Progress.CompareTo((decimal)prog) != 0)
                             Progress = (decimal)prog;
