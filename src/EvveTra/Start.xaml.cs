@@ -56,7 +56,7 @@ public partial class Start : ContentPage
             if (temp == null)
             {
                 temp = adv.deviceName.ToUpper().StartsWith("TEMPBLE2") ?
-                    (TEMPBLE)new TEMPBLE2(Helpers.Helpers.TemperatureMode(), adv, paired) :
+                    new TEMPBLE2(Helpers.Helpers.TemperatureMode(), adv, paired) :
                     new TEMPBLE1(Helpers.Helpers.TemperatureMode(), adv, paired);
                 tempbles.Add(temp);
                 // The logger is added to the list before GetInfo runs, so later advertisements
@@ -95,8 +95,8 @@ public partial class Start : ContentPage
             var count = getSelectedTEMPBLE().Count;
             // Loggers that Starting.Started returns lose their selection, so a retry after the
             // alert covers only the ones that failed.
-            var selecteds = await Starting.Started(Navigation, getSelectedTEMPBLE(), rate);
-            foreach (var s in selecteds)
+            var started = await Starting.Started(Navigation, getSelectedTEMPBLE(), rate);
+            foreach (var s in started)
             {
                 foreach (var t in tempbles)
                 {
@@ -108,7 +108,7 @@ public partial class Start : ContentPage
                 }
             }
             // Fewer started than selected keeps the page open for a retry instead of closing it.
-            if (selecteds.Count != count)
+            if (started.Count != count)
             {
                 await DisplayAlert("Alert", "Some datalogger have not been started", "ok"); 
                 return;

@@ -45,7 +45,7 @@ namespace EvveTra
                 if (temp == null)
                 {
                     temp = adv.deviceName.ToUpper().StartsWith("TEMPBLE2") ?
-                        (TEMPBLE)new TEMPBLE2(Helpers.Helpers.TemperatureMode(), adv, paired) :
+                        new TEMPBLE2(Helpers.Helpers.TemperatureMode(), adv, paired) :
                         new TEMPBLE1(Helpers.Helpers.TemperatureMode(), adv, paired);
                     tempbles.Add(temp);
                     // GetInfo reads the start time that the download begins from.
