@@ -76,7 +76,7 @@ namespace EvveTra
                     if (tempbles.Contains(tempble))
                     {
                         tempbles.Remove(tempble);
-                        tempble.PropertyChanged -= D_PropertyChanged;
+                        tempble.PropertyChanged -= Tempble_PropertyChanged;
                     }
                 }
 
@@ -105,7 +105,7 @@ namespace EvveTra
             }
         }
 
-        void D_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        void Tempble_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // The STARTING transition is ignored; only a settled outcome (started, failed, or
             // other) advances the sequence.
@@ -117,7 +117,7 @@ namespace EvveTra
 
         private void StartNext()
         {
-            // Starts at most one logger per call; the next one is triggered by its StatusChanged
+            // Starts at most one logger per call; the next one is triggered by its StartStatus
             // outcome through Update.
             foreach (TEMPBLE tempble in tempbles) {
                 if (tempble.StartStatus == TEMPBLE.START_STATUS.NONE || tempble.StartStatus == TEMPBLE.START_STATUS.STOPPED)
@@ -143,7 +143,7 @@ namespace EvveTra
                 updating = true;
                 foreach (TEMPBLE tempble in tempbles)
                 {
-                    tempble.PropertyChanged += D_PropertyChanged;
+                    tempble.PropertyChanged += Tempble_PropertyChanged;
                 }
                 updating = false;
                 StartNext();
@@ -161,7 +161,7 @@ namespace EvveTra
                 updating = true;
                 foreach (TEMPBLE tempble in tempbles)
                 {
-                    tempble.PropertyChanged -= D_PropertyChanged;
+                    tempble.PropertyChanged -= Tempble_PropertyChanged;
                 }
             } finally
             {
@@ -197,10 +197,10 @@ namespace EvveTra
         /// </summary>
         public static async Task<ObservableCollection<TEMPBLE>> Started(INavigation navigation, ObservableCollection<TEMPBLE> tempbles, uint rate)
         {
-            var viewModel = new Starting(tempbles, rate);
+            var page = new Starting(tempbles, rate);
             // The source is made before the push, whose OnAppearing already starts the loggers.
-            var started = viewModel.GetStarted();
-            await navigation.PushModalAsync(viewModel);
+            var started = page.GetStarted();
+            await navigation.PushModalAsync(page);
             var result = await started;
             await navigation.PopModalAsync();
             return result;
