@@ -100,38 +100,38 @@ namespace EvveTra
         }
 
         /// <summary>
-        /// With t set, the date is stored as a text string in the current culture's format;
-        /// otherwise it is stored as an OLE date number using the workbook's 1900/1904 setting, and
-        /// format f is applied to the cell.
+        /// With useTextFormat set, the date is stored as a text string in the current culture's
+        /// format; otherwise it is stored as an OLE date number using the workbook's 1900/1904
+        /// setting, and format is applied to the cell.
         /// </summary>
-        private void SetCellValue(XlsFile xls, int r, int c, DateTime d, int f, bool t)
+        private void SetCellValue(XlsFile xls, int row, int col, DateTime value, int format, bool useTextFormat)
         {
-            if (t)
+            if (useTextFormat)
             {
-                xls.SetCellValue(r, c, d.ToString());
+                xls.SetCellValue(row, col, value.ToString());
             }
             else
             {
-                xls.SetCellValue(r, c, FlxDateTime.ToOADate(d, xls.OptionsDates1904));
-                xls.SetCellFormat(r, c, f);
+                xls.SetCellValue(row, col, FlxDateTime.ToOADate(value, xls.OptionsDates1904));
+                xls.SetCellFormat(row, col, format);
             }
         }
 
         /// <summary>
-        /// With t set, the number is written as text using the format string of format f, so it
-        /// looks the same but no longer counts as a number; otherwise it is stored as a number and
-        /// format f is applied.
+        /// With useTextFormat set, the number is written as text using the format string of
+        /// format, so it looks the same but no longer counts as a number; otherwise it is stored as
+        /// a number and format is applied.
         /// </summary>
-        private void SetCellValue(XlsFile xls, int r, int c, double d, int f, bool t)
+        private void SetCellValue(XlsFile xls, int row, int col, double value, int format, bool useTextFormat)
         {
-            if (t)
+            if (useTextFormat)
             {
-                xls.SetCellValue(r, c, d.ToString(xls.GetFormat(f).Format));
+                xls.SetCellValue(row, col, value.ToString(xls.GetFormat(format).Format));
             }
             else
             {
-                xls.SetCellValue(r, c, d);
-                xls.SetCellFormat(r, c, f);
+                xls.SetCellValue(row, col, value);
+                xls.SetCellFormat(row, col, format);
             }
         }
 
@@ -417,9 +417,9 @@ namespace EvveTra
                 // still works after the writer has closed the stream.
                 using (TextWriter writer = new StreamWriter(stream))
                 {
-                    using (FlexCelHtmlExport pdf = new FlexCelHtmlExport(xls, true))
+                    using (FlexCelHtmlExport html = new FlexCelHtmlExport(xls, true))
                     {
-                        pdf.ExportAllVisibleSheetsAsOneHtmlFile(writer, null, null, null, "<#SheetName>");
+                        html.ExportAllVisibleSheetsAsOneHtmlFile(writer, null, null, null, "<#SheetName>");
                     }
 
                     writer.Flush();
