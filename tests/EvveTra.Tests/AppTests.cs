@@ -9,8 +9,8 @@ using Xunit;
 
 namespace EvveTra.Tests
 {
-    // The jobs, driven through App and its pages on the phone stand-in as a user would.
-    public class JobTests
+    // The app's tasks, driven through App and its pages on the phone stand-in as a user would.
+    public class AppTests
     {
         [Fact]
         public void StartShowsTheVersionAsksPermissionsAndAlertsWhenBluetoothIsOff()
