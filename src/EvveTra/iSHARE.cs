@@ -175,8 +175,7 @@ namespace EvveTra
                 {
                     currentCol = 1;
                     xls.SetCellValue(currentRow, currentCol++, "Datalogger calibration");
-                    DateTime d = missionData[m].Calibrated;
-                    SetCellValue(xls, currentRow++, currentCol++, d, fDateTime, useTextFormat);
+                    SetCellValue(xls, currentRow++, currentCol++, missionData[m].Calibrated, fDateTime, useTextFormat);
                 }
 
                 // Leaves one blank row between the header block and the statistics.
